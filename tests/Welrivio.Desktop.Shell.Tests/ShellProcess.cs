@@ -48,6 +48,21 @@ internal sealed class ShellProcess : IDisposable
         return ReadToExit(process);
     }
 
+    /// <summary>Reads the program's output until a line holds <paramref name="text"/>; false at its end or after 60 s.</summary>
+    public static async Task<bool> ReadUntil(Process process, string text)
+    {
+        var found = Task.Run(() =>
+        {
+            string? line;
+            while ((line = process.StandardOutput.ReadLine()) is not null)
+            {
+                if (line.Contains(text)) return true;
+            }
+            return false;
+        });
+        return await Task.WhenAny(found, Task.Delay(TimeSpan.FromSeconds(60))) == found && found.Result;
+    }
+
     public static string ReadToExit(Process process)
     {
         var output = process.StandardOutput.ReadToEndAsync();

@@ -61,16 +61,7 @@ public class ShellStartTests
     {
         using var shell = new ShellProcess(Settings);
         var first = shell.Start();
-        var started = await Task.Run(() =>
-        {
-            string? line;
-            while ((line = first.StandardOutput.ReadLine()) is not null)
-            {
-                if (line.Contains(" started")) return true;
-            }
-            return false;
-        }).WaitAsync(TimeSpan.FromSeconds(30));
-        Assert.True(started, "the first instance did not start");
+        Assert.True(await ShellProcess.ReadUntil(first, " started"), "the first instance did not start");
 
         var second = shell.Start();
         var secondOutput = ShellProcess.ReadToExit(second);

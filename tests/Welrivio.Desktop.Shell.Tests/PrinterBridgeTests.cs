@@ -1,4 +1,5 @@
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using Photino.NET;
 using Welrivio.Desktop.Shell.Printing;
 
@@ -54,11 +55,25 @@ public class PrinterBridgeTests
     [Fact]
     public void PrinterPrint_SpoolsEveryPage()
     {
+        // cups-pdf writes each job it prints as a PDF under $HOME/PDF.
+        var spoolDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "PDF");
+        var earlier = Directory.Exists(spoolDir) ? Directory.GetFiles(spoolDir) : [];
+
         var reply = Exchange(new { id = "p1", cmd = "printer.print", pdfBase64 = TwoPagePdf, printerName = "PDF", paperSizeName = "A4", copies = 1 });
 
         Assert.Equal("p1", reply.GetProperty("id").GetString());
         Assert.True(reply.GetProperty("ok").GetBoolean(), reply.ToString());
         Assert.Equal(2, reply.GetProperty("data").GetProperty("pageCount").GetInt32());
+        string? spooled = null;
+        for (var wait = 0; wait < 60 && spooled is null; wait++)
+        {
+            Thread.Sleep(500);
+            spooled = Directory.Exists(spoolDir)
+                ? Directory.GetFiles(spoolDir).Except(earlier).Select(File.ReadAllText).FirstOrDefault(pdf => pdf.TrimEnd().EndsWith("%%EOF"))
+                : null;
+        }
+        Assert.NotNull(spooled);
+        Assert.Equal(2, Regex.Matches(spooled, @"/Type\s*/Page(?!s)").Count);
     }
 
     [Theory]

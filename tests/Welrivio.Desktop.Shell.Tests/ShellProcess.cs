@@ -18,7 +18,7 @@ internal sealed class ShellProcess : IDisposable
         {
             File.Copy(file, Path.Combine(Dir, Path.GetFileName(file)));
         }
-        // The platform-specific assemblies are read only, so the copy links to them.
+        // The program only reads the platform-specific assemblies (over 500 MB), so the copy links to them.
         Directory.CreateSymbolicLink(Path.Combine(Dir, "runtimes"), Path.Combine(AppContext.BaseDirectory, "runtimes"));
         File.WriteAllText(Path.Combine(Dir, "appsettings.json"), appSettings);
     }

@@ -70,7 +70,9 @@ internal static class PrintJobRunner
     private static PrintJobResult RunViaPrintDocument(PrintJobRequest request, PdfRenderer renderer)
     {
         // Pages are rasterised at 300 dpi.
-        var pages = renderer(request.PdfBytes, 300);
+        IReadOnlyList<Image> pages;
+        try { pages = renderer(request.PdfBytes, 300); }
+        catch (Exception ex) { return PrintJobResult.Failed(ex.Message); }
         if (pages.Count == 0)
             return PrintJobResult.Failed("PDF rendered to zero pages.");
 
@@ -123,14 +125,17 @@ internal static class PrintJobRunner
                 e.HasMorePages = pageIndex < pages.Count;
             };
             doc.Print();
-            // Print runs the handler synchronously, so the bitmaps are no longer needed once it
-            // returns.
-            foreach (var p in pages) p.Dispose();
             return PrintJobResult.Ok(pages.Count);
         }
         catch (Exception ex)
         {
             return PrintJobResult.Failed(ex.Message);
+        }
+        finally
+        {
+            // Print runs the handler synchronously, so the bitmaps are no longer needed once it
+            // returns or throws, and they are released too when printing never starts.
+            foreach (var p in pages) p.Dispose();
         }
     }
 
@@ -157,7 +162,7 @@ internal static class PrintJobRunner
                 WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden,
                 UseShellExecute = true,
             };
-            var proc = System.Diagnostics.Process.Start(psi);
+            using var proc = System.Diagnostics.Process.Start(psi);
 
             // Best-effort temp cleanup after the spooler has had time to read.
             _ = System.Threading.Tasks.Task.Run(async () =>

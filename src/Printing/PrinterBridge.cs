@@ -29,7 +29,7 @@ internal static class PrinterBridge
             {
                 // Each message must be a JSON object with a string "cmd"; a missing "id" becomes
                 // "" in the reply.
-                var doc = JsonDocument.Parse(raw);
+                using var doc = JsonDocument.Parse(raw);
                 var root = doc.RootElement;
                 if (root.ValueKind != JsonValueKind.Object) return;
 

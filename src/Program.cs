@@ -1,4 +1,3 @@
-using System.Runtime.Versioning;
 using System.Text.Json;
 using Photino.NET;
 using Welrivio.Desktop.Shell.Printing;

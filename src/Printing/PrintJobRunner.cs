@@ -5,7 +5,6 @@ using System.Drawing.Printing;
 using System.IO;
 using System.Linq;
 using System.Runtime.Versioning;
-using System.Text.Json;
 
 namespace Welrivio.Desktop.Shell.Printing;
 

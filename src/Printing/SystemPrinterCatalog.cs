@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Drawing.Printing;
 
 namespace Welrivio.Desktop.Shell.Printing;
 

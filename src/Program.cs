@@ -31,10 +31,9 @@ internal class Program
         _ = Task.Run(() => CheckForUpdatesAsync(config.UpdateUrl));
 
         // Single-instance guard
-        bool createdNew;
         // The named mutex is owned by this process only when createdNew is true; a second launch
         // sees false and exits without opening a window.
-        var mutex = new Mutex(true, "QuataviaDesktopShell", out createdNew);
+        using var mutex = new Mutex(true, "QuataviaDesktopShell", out var createdNew);
 
         if (!createdNew)
         {

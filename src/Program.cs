@@ -111,7 +111,7 @@ internal class Program
     /// Runs on a pool thread; every failure is caught and logged, so nothing reaches Main or the
     /// window.
     /// </summary>
-    private static async Task CheckForUpdatesAsync(string updateUrl)
+    private static async Task CheckForUpdatesAsync(string? updateUrl)
     {
         // Null or blank UpdateUrl disables updating entirely, which is the default when no config
         // sets it.
